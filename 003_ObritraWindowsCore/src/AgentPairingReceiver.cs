@@ -66,5 +66,5 @@ static string? Text(JsonElement value,string field)=>value.TryGetProperty(field,
 /// 32 bytes encode to 43 unpadded base64url characters. The re-encode check rejects non-canonical
 /// spellings that decode to the same bytes.
 /// </summary>
-static bool IsSecret(string? encoded,out byte[] bytes){bytes=new byte[32];return encoded?.Length==43&&Base64Url.TryDecodeFromChars(encoded,bytes,out var count)&&count==bytes.Length&&Base64Url.EncodeToString(bytes)==encoded;}
+internal static bool IsSecret(string? encoded,out byte[] bytes){bytes=new byte[32];return encoded?.Length==43&&Base64Url.IsValid(encoded)&&Base64Url.TryDecodeFromChars(encoded,bytes,out var count)&&count==bytes.Length&&Base64Url.EncodeToString(bytes)==encoded;}
 public void Dispose()=>listener.Stop();}

@@ -73,6 +73,26 @@ public sealed class DesktopPreferenceStore
         }
     }
 
+    /// <summary>
+    /// The saved language of the default store, read synchronously for App start-up with the same
+    /// size limit and normalization as LoadAsync; "system" on any failure.
+    /// </summary>
+    public static string LoadLanguagePreference()
+    {
+        try
+        {
+            using var input = new FileStream(
+                CreateDefault().path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            if (input.Length > MaximumFileBytes) return DesktopPreferenceState.Default.Language;
+            return Normalize(JsonSerializer.Deserialize<DesktopPreferenceState>(input)).Language;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or JsonException or ArgumentException)
+        {
+            return DesktopPreferenceState.Default.Language;
+        }
+    }
+
     public async Task SaveAsync(DesktopPreferenceState value, CancellationToken cancellationToken)
     {
         var normalized = Normalize(value);

@@ -60,3 +60,11 @@ public readonly record struct JournalChange(
     int Index,
     int Count,
     JournalEntry? Entry);
+
+/// <summary>
+/// The Journal.Read payload: entries after Cursor, at most Limit of them, with texts in Language.
+/// </summary>
+public sealed record JournalReadRequest(
+    [property: JsonPropertyName("cursor")] ulong Cursor,
+    [property: JsonPropertyName("limit")] int Limit,
+    [property: JsonPropertyName("language")] string Language);

@@ -71,7 +71,7 @@ public abstract record ObritraActivation
             values.Count == 1 && values.TryGetValue(name, out value);
     }
 
-    private static bool TryParseQuery(string query, out Dictionary<string, string> values)
+    internal static bool TryParseQuery(string query, out Dictionary<string, string> values)
     {
         values = new Dictionary<string, string>(StringComparer.Ordinal);
         string content = query.StartsWith('?') ? query[1..] : query;
