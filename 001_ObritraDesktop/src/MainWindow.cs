@@ -222,7 +222,7 @@ namespace Obritra.Desktop
                 }
                 switch (result.Status)
                 {
-                    case Obritra.Windows.Core.UpdateStatus.UpdateAvailable:
+                    case Obritra.Windows.Core.UpdateStatus.Available:
                         // result.Current may be null, in which case this assembly's own version is
                         // shown.
                         string title = DesktopResources.Format("UpdateTitleFormat", result.Available);
@@ -245,7 +245,7 @@ namespace Obritra.Desktop
                         break;
                     case Obritra.Windows.Core.UpdateStatus.Unavailable:
                         break;
-                    case Obritra.Windows.Core.UpdateStatus.Failed:
+                    case Obritra.Windows.Core.UpdateStatus.Error:
                         Trace.TraceWarning("Obritra Desktop update check failed: {0}", result.Message ?? "unknown");
                         break;
                 }
@@ -297,14 +297,14 @@ namespace Obritra.Desktop
                 {
                     return;
                 }
-                if (result.Status == Obritra.Windows.Core.UpdateStatus.DownloadReady)
+                if (result.Status == Obritra.Windows.Core.UpdateStatus.Downloaded)
                 {
                     switch (updates.StartInstaller(result.Installer))
                     {
-                        case Obritra.Windows.Core.InstallerLaunchResult.Accepted:
+                        case Obritra.Windows.Core.InstallerLaunchResult.Started:
                             // exiting is set before Close() so the finally block leaves the
                             // controls alone. Close() runs Dispose through the Closed handler, and
-                            // the app then exits. Any launch result other than Accepted or
+                            // the app then exits. Any launch result other than Started or
                             // Cancelled falls through to the failure message below.
                             exiting = true;
                             Close();
@@ -617,7 +617,7 @@ namespace Obritra.Desktop
             LoadingState.Visibility = viewModel.ScreenState == DesktopScreenState.Loading ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
             SignedOutState.Visibility = viewModel.ScreenState == DesktopScreenState.SignedOut ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
             OrganizationState.Visibility = viewModel.ScreenState == DesktopScreenState.SelectOrganization ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-            EmptyState.Visibility = viewModel.ScreenState == DesktopScreenState.Empty ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+            EmptyState.Visibility = viewModel.ScreenState == DesktopScreenState.NoWorkspaces ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
             WorkspaceList.Visibility = viewModel.ScreenState == DesktopScreenState.Ready ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
             WorkspaceList.ItemsSource = viewModel.Workspaces;
             DeviceList.ItemsSource = viewModel.Devices;
