@@ -79,8 +79,8 @@ public sealed partial class MainWindow : Window, IDisposable
         Activated += ActivatedOnce;
         Closed += (_, _) => Dispose();
         var savedLanguage = LocalPreference.LoadLanguage();
-        // An unknown or empty saved value selects the first item, whose empty Tag stands for the
-        // system language.
+        // An unknown saved value selects the first item, whose Tag "system" stands for the system
+        // language.
         LanguagePicker.SelectedIndex = savedLanguage switch { "en" => 1, "ru" => 2, _ => 0 };
         // Set only after SelectedIndex is assigned. That assignment raises SelectionChanged, and
         // the handler must ignore it rather than save the preference and show the restart banner.
@@ -213,13 +213,13 @@ public sealed partial class MainWindow : Window, IDisposable
             if (lifetime.IsCancellationRequested || updateDismissed || updateDownloading) return;
             switch (result.Status)
             {
-                case UpdateStatus.UpdateAvailable:
+                case UpdateStatus.Available:
                     updateMessage = AgentResources.Format("UpdateMessageFormat", result.Current ?? appVersion);
                     UpdateBar.Title = AgentResources.Format("UpdateTitleFormat", result.Available ?? string.Empty);
                     UpdateBar.Message = updateMessage;
                     UpdateBar.IsOpen = true;
                     break;
-                case UpdateStatus.UpToDate:
+                case UpdateStatus.Current:
                     UpdateBar.IsOpen = false;
                     break;
                 case UpdateStatus.Unavailable:
@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Window, IDisposable
 
     private void UpdateBar_Closed(InfoBar sender, InfoBarClosedEventArgs args)
     {
-        // Only the close button counts as dismissal. Closing the banner from code, as UpToDate
+        // Only the close button counts as dismissal. Closing the banner from code, as Current
         // does, keeps the periodic checks alive.
         if (args.Reason != InfoBarCloseReason.CloseButton) return;
         updateDismissed = true;
@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window, IDisposable
         {
             var result = await updates.DownloadAsync(lifetime.Token);
             if (lifetime.IsCancellationRequested) return;
-            if (result.Status != UpdateStatus.ReadyToInstall)
+            if (result.Status != UpdateStatus.Downloaded)
             {
                 System.Diagnostics.Trace.TraceWarning("Obritra Agent update download failed: {0}", result.Message ?? "unknown");
                 UpdateBar.Message = AgentResources.Get("UpdateDownloadFailed");
@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Window, IDisposable
                     Close();
                     Application.Current.Exit();
                     break;
-                case InstallerLaunchResult.Prevented:
+                case InstallerLaunchResult.Cancelled:
                     // Restore the offer so the user can retry from the banner.
                     UpdateBar.Message = updateMessage;
                     break;
@@ -420,8 +420,8 @@ public sealed partial class MainWindow : Window, IDisposable
 
     private void LanguagePicker_SelectionChanged(object sender, SelectionChangedEventArgs args)
     {
-        // An empty Tag compares against the saved value like any other; nothing is saved when the
-        // choice already matches.
+        // The "system" Tag compares against the saved value like any other; nothing is saved when
+        // the choice already matches.
         if (!languageInitialized || LanguagePicker.SelectedItem is not ComboBoxItem { Tag: string language }) return;
         if (string.Equals(language, LocalPreference.LoadLanguage(), StringComparison.Ordinal)) return;
         LocalPreference.SaveLanguage(language);
@@ -473,7 +473,7 @@ public sealed partial class MainWindow : Window, IDisposable
         ServiceWaiting.Visibility = Visibility.Collapsed;
         var state = viewModel.State;
         var paired = AgentStatusView.Account(state) == AgentAccountView.Paired;
-        RetryStatusButton.Visibility = AgentStatusView.Account(state) == AgentAccountView.Unavailable ? Visibility.Visible : Visibility.Collapsed;
+        RetryStatusButton.Visibility = AgentStatusView.Account(state) == AgentAccountView.ServiceUnavailable ? Visibility.Visible : Visibility.Collapsed;
         ReconnectButton.Visibility = paired ? Visibility.Visible : Visibility.Collapsed;
         Unpaired.Visibility = AgentStatusView.Account(state) == AgentAccountView.Unpaired ? Visibility.Visible : Visibility.Collapsed;
         Connected.Visibility = paired ? Visibility.Visible : Visibility.Collapsed;
@@ -588,22 +588,22 @@ public sealed partial class MainWindow : Window, IDisposable
         foreach (var change in changes)
             switch (change.Kind)
             {
-                case JournalChangeKind.Appended:
-                    // Appended and Updated changes are expected to carry an Entry.
+                case JournalChangeKind.Append:
+                    // Append and Replace changes are expected to carry an Entry.
                     journalItems.Add(new JournalItemView(change.Entry!, journalLanguage));
                     appended = true;
                     break;
-                case JournalChangeKind.Updated:
+                case JournalChangeKind.Replace:
                     // Updates for indexes past the end of the list are ignored.
                     if (change.Index < journalItems.Count)
                         journalItems[change.Index] = new JournalItemView(change.Entry!, journalLanguage);
                     break;
-                case JournalChangeKind.DroppedOldest:
+                case JournalChangeKind.RemoveFirst:
                     // Removes up to Count items from the front and stops early if the list
                     // empties.
                     for (var i = 0; i < change.Count && journalItems.Count > 0; i++) journalItems.RemoveAt(0);
                     break;
-                case JournalChangeKind.Cleared:
+                case JournalChangeKind.Clear:
                     journalItems.Clear();
                     break;
             }
