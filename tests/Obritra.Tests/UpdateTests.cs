@@ -71,14 +71,18 @@ public sealed class UpdateTests
     [InlineData(Machine.I386, "x86")]
     public void PEReaderNamesTheMachine(Machine machine, string expected)
     {
-        Assert.Equal(expected, ArchitectureIdentity.ReadNativePE(ImageFor(machine)));
+        var image = ImageFor(machine);
+        Assert.Equal(expected, ArchitectureIdentity.ReadNativePE(image));
+        File.Delete(image);
     }
 
     [Fact]
     public void PEReaderRefusesOtherMachinesAndNonImages()
     {
-        var error = Assert.Throws<InvalidDataException>(() => ArchitectureIdentity.ReadNativePE(ImageFor(Machine.ArmThumb2)));
+        var image = ImageFor(Machine.ArmThumb2);
+        var error = Assert.Throws<InvalidDataException>(() => ArchitectureIdentity.ReadNativePE(image));
         Assert.StartsWith("INSTALLATION_INVALID", error.Message);
+        File.Delete(image);
         var text = Path.GetTempFileName();
         File.WriteAllText(text, "MZ but not really an image");
         Assert.Throws<InvalidDataException>(() => ArchitectureIdentity.ReadNativePE(text));
