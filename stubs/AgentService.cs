@@ -86,7 +86,7 @@ internal sealed class AgentService
         _ => throw LocalServer.UnknownMethod(method),
     };
 
-    private string ConnectionState => !paired || !reconnected ? "offline" : workspaces.Count == 0 ? "offline" : "connected";
+    private string ConnectionState => paired && reconnected && workspaces.Count > 0 ? "connected" : "offline";
 
     private AgentLocalState State() =>
         new(paired, Environment.MachineName, ConnectionState, "0.4.0-stub", workspaces.ToArray());
@@ -123,7 +123,7 @@ internal sealed class AgentService
             throw new StubError("PERMISSION_DENIED", "The approval is for another pairing.");
         if (current.Status == "expired")
             throw new StubError("ENROLLMENT_EXPIRED", "The pairing has expired.");
-        if (current.Status != "pending" || !Guid.TryParseExact(request.PairingId, "D", out _) ||
+        if (current.Status != "pending" ||
             !AgentPairingActivation.TryParse(new Uri($"obritra-agent://pairing/complete?pairing_id={request.PairingId}&receipt={request.Receipt}"), out _))
             throw new StubError("PERMISSION_DENIED", "The approval receipt is not valid.");
         pairing = current with { Status = "activated" };

@@ -19,8 +19,8 @@ internal static partial class LocalPreference
             return root.ValueKind == JsonValueKind.Object &&
                 root.TryGetProperty("Language", out var value) &&
                 value.ValueKind == JsonValueKind.String &&
-                value.GetString() is "system" or "en" or "ru"
-                ? value.GetString()!
+                value.GetString() is ("system" or "en" or "ru") and var language
+                ? language
                 : "system";
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
