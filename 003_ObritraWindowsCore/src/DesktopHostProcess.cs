@@ -30,9 +30,9 @@ public sealed class DesktopHostProcess:IAsyncDisposable{
         info.ArgumentList.Add("desktop-host");info.Environment.Remove("RDEV_CLIENT_DEV_TOKEN");
         var child=Process.Start(info)??throw new InvalidOperationException("The Obritra runtime could not start.");
         var protocol=new LocalControlClient(child.StandardOutput.BaseStream,child.StandardInput.BaseStream);
-        // stderr is read continuously so the child does not block on a full pipe. Cancelling the
-        // token ends the drain early.
-        var drain=DrainStandardErrorAsync(child.StandardError,cancellationToken);
+        // stderr is read for the child's whole life so it does not block on a full pipe; the start
+        // token is not passed, since it may be cancelled after the start has succeeded.
+        var drain=DrainStandardErrorAsync(child.StandardError,CancellationToken.None);
         var owner=new DesktopHostProcess(child,protocol,drain);
         try{
             // If the handshake fails, disposing the owner kills the child before the error is
@@ -52,7 +52,7 @@ public sealed class DesktopHostProcess:IAsyncDisposable{
         if(!process.HasExited)
             process.Kill(false);
         await process.WaitForExitAsync().ConfigureAwait(false);
-        // Cancellation of the drain is expected; any other drain error surfaces here.
+        // The drain ends when the child closes stderr; any drain error surfaces here.
         try{await stderrDrain.ConfigureAwait(false);}catch(OperationCanceledException){}
         process.Dispose();
     }

@@ -171,7 +171,8 @@ public sealed class DesktopPreferenceStore
         var ide = NormalizeIDE(application);
         var values = state.PinnedIDEs.Select(NormalizeIDE).Distinct(StringComparer.Ordinal).ToList();
         values.Remove(ide);
-        if (pinned) values.Add(ide);
+        // A newly pinned tool goes first, as in SetPreferredIDE, so the cap of five never drops it.
+        if (pinned) values.Insert(0, ide);
         // Unpinning the last tool re-pins the preferred one, so the list is never empty.
         if (values.Count == 0) values.Add(state.PreferredIDE);
         return Normalize(state with { PinnedIDEs = values });

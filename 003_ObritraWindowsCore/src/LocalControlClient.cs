@@ -77,7 +77,8 @@ public sealed class LocalControlClient : IAsyncDisposable
         CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(Volatile.Read(ref disposed) != 0, this);
-        if (Volatile.Read(ref started) == 0)
+        // The flag is set when Hello goes out, so a request is refused until its reply is negotiated.
+        if (Volatile.Read(ref started) == 0 || negotiated == default)
             throw new InvalidOperationException("The local application session has not been initialized.");
         return RequestCoreAsync<TRequest, TResult>(
             method, payload, timeout, negotiated, cancellationToken);

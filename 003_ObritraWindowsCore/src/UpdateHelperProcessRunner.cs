@@ -45,12 +45,12 @@ public sealed class UpdateHelperProcessRunner : IUpdateHelperRunner
         process.StandardInput.Close();
         try
         {
-            // Both pipes are read while waiting for exit; a full unread pipe would block the
-            // helper and the wait would never finish.
+            // Both pipes are read before the wait for exit, since a full unread pipe would block
+            // the helper and its exit would never come; oversized output ends the call here.
             var output = ReadBoundedAsync(process.StandardOutput, cancellationToken);
             var errors = DrainAsync(process.StandardError, cancellationToken);
-            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
             string stdout = await output.ConfigureAwait(false);
+            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
             await errors.ConfigureAwait(false);
             return new UpdateHelperOutput(process.ExitCode, stdout);
         }

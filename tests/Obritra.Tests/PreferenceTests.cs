@@ -103,7 +103,9 @@ public sealed class PreferenceTests
         foreach (var ide in state.PinnedIDEs.ToArray())
             state = DesktopPreferenceStore.SetPinnedIDE(state, ide, false);
         Assert.Equal(["zed"], state.PinnedIDEs);
-        Assert.Equal(["zed", "vscode"], DesktopPreferenceStore.SetPinnedIDE(state, "vscode", true).PinnedIDEs);
+        Assert.Equal(["vscode", "zed"], DesktopPreferenceStore.SetPinnedIDE(state, "vscode", true).PinnedIDEs);
+        var full = state with { PinnedIDEs = ["cursor", "chatgpt_desktop", "codex", "claude", "vscode"] };
+        Assert.Contains("zed", DesktopPreferenceStore.SetPinnedIDE(full, "zed", true).PinnedIDEs);
         Assert.Throws<ArgumentException>(() => DesktopPreferenceStore.SetPreferredIDE(state, "notepad"));
     }
 }
