@@ -88,7 +88,7 @@ internal sealed class DesktopViewModel : IAsyncDisposable
         try
         {
             state = await client.RequestAsync<EmptyRequest, DesktopApplicationState>(
-                "State.Get",
+                DesktopMethods.StateGet,
                 new EmptyRequest(),
                 TimeSpan.FromSeconds(30),
                 cancellationToken);
@@ -147,7 +147,7 @@ internal sealed class DesktopViewModel : IAsyncDisposable
     public async Task BeginSignInAsync(CancellationToken cancellationToken)
     {
         var started = await RequireClient().RequestAsync<EmptyRequest, BeginAuthenticationResult>(
-            "Auth.Begin",
+            DesktopMethods.AuthBegin,
             new EmptyRequest(),
             TimeSpan.FromSeconds(15),
             cancellationToken);
@@ -164,7 +164,7 @@ internal sealed class DesktopViewModel : IAsyncDisposable
     public async Task CompleteSignInAsync(Uri callback, CancellationToken cancellationToken)
     {
         await RequireClient().RequestAsync<CompleteAuthenticationRequest, OkResult>(
-            "Auth.Complete",
+            DesktopMethods.AuthComplete,
             new CompleteAuthenticationRequest(callback.AbsoluteUri),
             TimeSpan.FromSeconds(30),
             cancellationToken);
@@ -177,7 +177,7 @@ internal sealed class DesktopViewModel : IAsyncDisposable
     public async Task SelectOrganizationAsync(string organizationId, CancellationToken cancellationToken)
     {
         await RequireClient().RequestAsync<SelectOrganizationRequest, OkResult>(
-            "Organization.Select",
+            DesktopMethods.OrganizationSelect,
             new SelectOrganizationRequest(organizationId),
             TimeSpan.FromSeconds(30),
             cancellationToken);
@@ -199,7 +199,7 @@ internal sealed class DesktopViewModel : IAsyncDisposable
             throw new InvalidOperationException(DesktopResources.Get("WorkspaceActionUnavailable"));
         }
         await RequireClient().RequestAsync<OpenWorkspaceRequest, OkResult>(
-            "Workspace.Open",
+            DesktopMethods.WorkspaceOpen,
             new OpenWorkspaceRequest(workspaceId, target),
             TimeSpan.FromMinutes(2),
             cancellationToken);
@@ -236,7 +236,7 @@ internal sealed class DesktopViewModel : IAsyncDisposable
     public async Task SignOutAsync(CancellationToken cancellationToken)
     {
         await RequireClient().RequestAsync<EmptyRequest, OkResult>(
-            "Auth.Logout",
+            DesktopMethods.AuthLogout,
             new EmptyRequest(),
             TimeSpan.FromSeconds(30),
             cancellationToken);
@@ -281,7 +281,7 @@ internal sealed class DesktopViewModel : IAsyncDisposable
             throw new InvalidOperationException(DesktopResources.Get("WorkspaceActionUnavailable"));
         }
         var result = await RequireClient().RequestAsync<WorkspaceMCPConfigurationRequest, WorkspaceMCPConfigurationResult>(
-            "Workspace.MCPConfig",
+            DesktopMethods.WorkspaceMCPConfig,
             new WorkspaceMCPConfigurationRequest(workspaceId),
             TimeSpan.FromSeconds(30),
             cancellationToken);

@@ -18,7 +18,7 @@ internal sealed class AgentViewModel : IAsyncDisposable
     internal AgentDiagnostics? Diagnostics { get; private set; }
     internal string? Error { get; private set; }
     internal string InstallationStatus { get; private set; } = "valid";
-    internal OperationJournalBuffer Journal { get; } = new(1000);
+    internal OperationJournalBuffer Journal { get; } = new(OperationJournalBuffer.DefaultCapacity);
     internal string ConnectorState { get; private set; } = "disabled";
     internal static string GUIArchitecture => ArchitectureIdentity.Current;
 
@@ -79,7 +79,7 @@ internal sealed class AgentViewModel : IAsyncDisposable
         {
             await EnsureServiceAsync(cancellationToken);
             State = await RequireClient().RequestAsync<EmptyRequest, AgentLocalState>(
-                "State.Get", new EmptyRequest(), TimeSpan.FromSeconds(15), cancellationToken);
+                AgentMethods.StateGet, new EmptyRequest(), TimeSpan.FromSeconds(15), cancellationToken);
         }
         catch (Exception exception) when (PairingFailure.IsExpected(exception))
         {
@@ -97,7 +97,7 @@ internal sealed class AgentViewModel : IAsyncDisposable
         if (State.ConnectedAccount)
         {
             Diagnostics = await RequireClient().RequestAsync<EmptyRequest, AgentDiagnostics>(
-                "Diagnostics.Get", new EmptyRequest(), TimeSpan.FromSeconds(15), cancellationToken);
+                AgentMethods.DiagnosticsGet, new EmptyRequest(), TimeSpan.FromSeconds(15), cancellationToken);
             // Any architecture or installation mismatch is raised after the try, so the working
             // connection is kept while the installation is marked invalid.
             if (Diagnostics.InstallationStatus != "valid" ||
@@ -116,10 +116,10 @@ internal sealed class AgentViewModel : IAsyncDisposable
         {
             await EnsureServiceAsync(cancellationToken);
             var state = await RequireClient().RequestAsync<EmptyRequest, AgentLocalState>(
-                "State.Get", new EmptyRequest(), TimeSpan.FromSeconds(5), cancellationToken);
+                AgentMethods.StateGet, new EmptyRequest(), TimeSpan.FromSeconds(5), cancellationToken);
             var diagnostics = state.ConnectedAccount
                 ? await RequireClient().RequestAsync<EmptyRequest, AgentDiagnostics>(
-                    "Diagnostics.Get", new EmptyRequest(), TimeSpan.FromSeconds(5), cancellationToken)
+                    AgentMethods.DiagnosticsGet, new EmptyRequest(), TimeSpan.FromSeconds(5), cancellationToken)
                 : null;
             // Assign both only after both requests succeed, so a poll never pairs new state with
             // old diagnostics.
@@ -175,7 +175,7 @@ internal sealed class AgentViewModel : IAsyncDisposable
             {
                 step = PairingStep.Cancel;
                 await RequireClient().RequestAsync<EmptyRequest, OkResult>(
-                    "Pairing.Cancel", new EmptyRequest(), TimeSpan.FromSeconds(30), attempt.Token);
+                    AgentMethods.PairingCancel, new EmptyRequest(), TimeSpan.FromSeconds(30), attempt.Token);
             }
 
             step = PairingStep.Begin;
@@ -184,7 +184,7 @@ internal sealed class AgentViewModel : IAsyncDisposable
             try
             {
                 begun = await RequireClient().RequestAsync<BeginPairingRequest, AgentPairingState>(
-                    "Pairing.Begin", new BeginPairingRequest(Environment.MachineName),
+                    AgentMethods.PairingBegin, new BeginPairingRequest(Environment.MachineName),
                     TimeSpan.FromSeconds(30), attempt.Token);
             }
             catch (LocalControlException exception) when (exception.Error.Code == "CONFLICT")
@@ -264,7 +264,7 @@ internal sealed class AgentViewModel : IAsyncDisposable
     private Task<OkResult> StoreReceiptAsync(
         AgentPairingActivation activation, CancellationToken cancellationToken)
         => RequireClient().RequestAsync<AcceptPairingRequest, OkResult>(
-            "Pairing.AcceptBrowserApproval",
+            AgentMethods.PairingAccept,
             new AcceptPairingRequest(activation.PairingId.ToString("D"), activation.Receipt),
             TimeSpan.FromSeconds(30), cancellationToken);
 
@@ -275,11 +275,11 @@ internal sealed class AgentViewModel : IAsyncDisposable
         for (var attempt = 0; attempt < 15; attempt++)
         {
             var status = await RequireClient().RequestAsync<EmptyRequest, AgentPairingState>(
-                "Pairing.Status", new EmptyRequest(), TimeSpan.FromSeconds(30), cancellationToken);
+                AgentMethods.PairingStatus, new EmptyRequest(), TimeSpan.FromSeconds(30), cancellationToken);
             if (status.Pairing.Status == "activated")
             {
                 await RequireClient().RequestAsync<EmptyRequest, OkResult>(
-                    "Connection.Reconnect", new EmptyRequest(), TimeSpan.FromSeconds(15), cancellationToken);
+                    AgentMethods.ConnectionReconnect, new EmptyRequest(), TimeSpan.FromSeconds(15), cancellationToken);
                 await RefreshAsync(cancellationToken);
                 return;
             }
@@ -292,7 +292,7 @@ internal sealed class AgentViewModel : IAsyncDisposable
 
     internal bool JournalSupported =>
         connection?.IsConnected == true &&
-        connection.Client.Capabilities.Contains("operations.journal");
+        connection.Client.Capabilities.Contains(AgentJournal.Capability);
 
     internal async Task<IReadOnlyList<JournalChange>> PollJournalAsync(
         string language, CancellationToken cancellationToken)
@@ -303,7 +303,7 @@ internal sealed class AgentViewModel : IAsyncDisposable
         for (var page = 0; page < 5; page++)
         {
             var result = await RequireClient().RequestAsync<JournalReadRequest, JournalPage>(
-                "Journal.Read", new JournalReadRequest(Journal.Cursor, 200, language),
+                AgentJournal.MethodRead, new JournalReadRequest(Journal.Cursor, AgentJournal.MaximumPageEntries, language),
                 TimeSpan.FromSeconds(5), cancellationToken);
             var (items, hasMore) = Journal.Apply(result);
             changes.AddRange(items);
@@ -333,14 +333,14 @@ internal sealed class AgentViewModel : IAsyncDisposable
         string path, string? name, CancellationToken cancellationToken)
     {
         await RequireClient().RequestAsync<AddAgentWorkspaceRequest, AgentWorkspaceView>(
-            "Workspace.Add", new AddAgentWorkspaceRequest(path, name), TimeSpan.FromSeconds(60), cancellationToken);
+            AgentMethods.WorkspaceAdd, new AddAgentWorkspaceRequest(path, name), TimeSpan.FromSeconds(60), cancellationToken);
         await RefreshAsync(cancellationToken);
     }
 
     internal async Task RemoveWorkspaceAsync(string workspaceId, CancellationToken cancellationToken)
     {
         await RequireClient().RequestAsync<RemoveAgentWorkspaceRequest, OkResult>(
-            "Workspace.Remove", new RemoveAgentWorkspaceRequest(workspaceId),
+            AgentMethods.WorkspaceRemove, new RemoveAgentWorkspaceRequest(workspaceId),
             TimeSpan.FromSeconds(60), cancellationToken);
         await RefreshAsync(cancellationToken);
     }
@@ -348,14 +348,14 @@ internal sealed class AgentViewModel : IAsyncDisposable
     internal async Task ReconnectAsync(CancellationToken cancellationToken)
     {
         await RequireClient().RequestAsync<EmptyRequest, OkResult>(
-            "Connection.Reconnect", new EmptyRequest(), TimeSpan.FromSeconds(15), cancellationToken);
+            AgentMethods.ConnectionReconnect, new EmptyRequest(), TimeSpan.FromSeconds(15), cancellationToken);
         await RefreshAsync(cancellationToken);
     }
 
     internal async Task DisconnectAsync(CancellationToken cancellationToken)
     {
         await RequireClient().RequestAsync<EmptyRequest, OkResult>(
-            "Account.Disconnect", new EmptyRequest(), TimeSpan.FromSeconds(30), cancellationToken);
+            AgentMethods.AccountDisconnect, new EmptyRequest(), TimeSpan.FromSeconds(30), cancellationToken);
         await RefreshAsync(cancellationToken);
     }
 
